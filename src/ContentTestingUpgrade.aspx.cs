@@ -10,7 +10,6 @@ using Sitecore.Diagnostics;
 using Sitecore.Globalization;
 using Sitecore.Jobs;
 using Sitecore.Sites;
-using Sitecore.Web.UI.Sheer;
 using Sitecore.Xdb.Configuration;
 using WebForm = Sitecore.sitecore.admin.AdminPage;
 using Control = System.Web.UI.Control;
@@ -135,7 +134,7 @@ namespace Sitecore.ContentTesting.Upgrade
       var step = this.ParseStepOptions();
       // The job calls StartUpgrade on this page instance with the combined flags as its only
       // argument.
-      var options = new JobOptions("ContentTesting Upgrade", "upgrade", Context.Site.Name, this, "StartUpgrade", new object[] {step});
+      var options = new JobOptions("ContentTesting Upgrade", "upgrade", Sitecore.Context.Site.Name, this, "StartUpgrade", new object[] {step});
       var job = JobManager.Start(options);
       JobHandle = job.Handle;
     }

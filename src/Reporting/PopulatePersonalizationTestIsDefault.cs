@@ -1,13 +1,10 @@
 using System;
 using System.Linq;
 using Sitecore;
-using Sitecore.Analytics.Personalization;
 using Sitecore.Analytics.Reporting;
 using Sitecore.Configuration;
 using Sitecore.ContentTesting.Data;
-using Sitecore.ContentTesting.Data.Reporting;
 using Sitecore.ContentTesting.Diagnostics;
-using Sitecore.ContentTesting.Extensions;
 using Sitecore.ContentTesting.Model.Data;
 using Sitecore.ContentTesting.Models;
 using Sitecore.Diagnostics;
