@@ -12,8 +12,6 @@ using Sitecore.Data.Items;
 using Sitecore.Jobs;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Sitecore.ContentTesting.Upgrade.Tests
 {
   /// <summary>
