@@ -1,4 +1,5 @@
 // Stand-in of the host platform (see README.md): layouts, written <r><d id="{device}"><r mvt="{variable}" pt="{test}"/></d></r>.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
@@ -12,13 +13,19 @@ namespace Sitecore.Layouts
   {
     public List<DeviceDefinition> Devices { get; } = new List<DeviceDefinition>();
 
-    /// <summary>Empty text gives no devices.</summary>
+    /// <summary>Empty text gives no devices; XML whose root is not "r" (a delta, say) is no layout and throws.</summary>
     public static LayoutDefinition Parse(string xml)
     {
       var result = new LayoutDefinition();
       if (!string.IsNullOrEmpty(xml))
       {
-        result.Devices.AddRange(XElement.Parse(xml).Elements("d").Select(d => new DeviceDefinition((string)d.Attribute("id"), d.Elements("r"))));
+        var root = XElement.Parse(xml);
+        if (root.Name != "r")
+        {
+          throw new FormatException("Not a layout: " + root.Name);
+        }
+
+        result.Devices.AddRange(root.Elements("d").Select(d => new DeviceDefinition((string)d.Attribute("id"), d.Elements("r"))));
       }
 
       return result;
