@@ -107,17 +107,16 @@ namespace Sitecore.ContentTesting.Upgrade.ContentItem
       // version's layout.
       string xml = LayoutField.GetFieldValue(item.Fields[FieldIDs.FinalLayoutField]);
       LayoutDefinition def = LayoutDefinition.Parse(xml);
-      if (def.Devices.Count > 1)
+      if (def.Devices.Count != 1)
       {
         if (host != null)
         {
-          host.LogMessage("Item has more than 1 device. Cannot populate table for this item.", true);
+          host.LogMessage((def.Devices.Count == 0 ? "Item has no device." : "Item has more than 1 device.") + " Cannot populate table for this item.", true);
         }
 
         return null;
       }
 
-      // With zero devices this index is out of range, since only a count above one is handled.
       string deviceId = def.Devices[0].ID;
       return item.Database.Resources.Devices[deviceId];
     }
