@@ -154,9 +154,7 @@ namespace Sitecore.ContentTesting.Upgrade
                 var complete = "RDB upgrade complete";
                 if (failures)
                 {
-                    // The message refers to content item steps although this is the reporting
-                    // database phase.
-                    complete += "d with errors. Check the status above and log file for details. You may need to run the content item steps again.";
+                    complete += "d with errors. Check the status above and log file for details. You may need to run the reporting database steps again.";
                     LogError(complete);
                 }
                 else
