@@ -19,12 +19,13 @@ namespace Sitecore.ContentTesting.Upgrade.Tests
     private static readonly PageHost Host = CreateHost();
 
     [Fact]
-    public void OpeningThePageListsTheThreeStepsTicked()
+    public void OpeningThePageListsTheThreeStepsTickedToThisMachineOnly()
     {
       var harness = new Harness(new XElement[0], new XElement[0]);
 
       var page = Host.Send(harness.SettingsPath, null);
 
+      Assert.DoesNotContain("StepList", Host.Send(harness.SettingsPath, null, "203.0.113.7"));
       Assert.Equal(new[] { "TestDefinitionsData", "ContentItemsViewByLanguage", "RdbPersonalization" }, Regex.Matches(page, "type=\"checkbox\"[^>]*checked=\"checked\" value=\"(\\w+)\"").Cast<Match>().Select(m => m.Groups[1].Value));
     }
 
@@ -87,11 +88,11 @@ namespace Sitecore.ContentTesting.Upgrade.Tests
   /// <summary>Runs in ASP.NET's application domain for src/ and sends it one request at a time.</summary>
   public class PageHost : MarshalByRefObject
   {
-    public string Send(string settingsPath, string form)
+    public string Send(string settingsPath, string form, string remoteAddress = "127.0.0.1")
     {
       Factory.SettingsPath = settingsPath;
       var output = new StringWriter();
-      var request = new FormRequest(form, output);
+      var request = new FormRequest(form, output, remoteAddress);
       HttpRuntime.ProcessRequest(request);
       request.Done.WaitOne(TimeSpan.FromSeconds(60));
       return output.ToString();
@@ -103,9 +104,12 @@ namespace Sitecore.ContentTesting.Upgrade.Tests
     {
       private readonly byte[] body;
 
-      public FormRequest(string form, TextWriter output) : base("ContentTestingUpgrade.aspx", "", output)
+      private readonly string remoteAddress;
+
+      public FormRequest(string form, TextWriter output, string remoteAddress) : base("ContentTestingUpgrade.aspx", "", output)
       {
         this.body = form == null ? null : Encoding.UTF8.GetBytes(form);
+        this.remoteAddress = remoteAddress;
       }
 
       public ManualResetEvent Done { get; } = new ManualResetEvent(false);
@@ -115,6 +119,8 @@ namespace Sitecore.ContentTesting.Upgrade.Tests
       public override string GetKnownRequestHeader(int index) =>
         this.body != null && index == HeaderContentType ? "application/x-www-form-urlencoded"
         : this.body != null && index == HeaderContentLength ? this.body.Length.ToString() : base.GetKnownRequestHeader(index);
+
+      public override string GetRemoteAddress() => this.remoteAddress;
 
       public override byte[] GetPreloadedEntityBody() => this.body;
 
