@@ -65,7 +65,11 @@ namespace Sitecore.Data
     public DataUri ToDataUri() => this.uri;
   }
 
-  /// <summary>An item database read from its items file and saved back to it after each edit.</summary>
+  /// <summary>
+  /// An item database read from its items file and saved back to it after each edit. The file is
+  /// &lt;items languages="en,da"&gt; holding one root &lt;item id name template&gt;, whose &lt;field id language&gt;
+  /// elements hold its values (shared where no language is given) and whose &lt;item&gt; elements its children.
+  /// </summary>
   public class Database
   {
     private readonly string file;
