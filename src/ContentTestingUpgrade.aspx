@@ -13,7 +13,7 @@
         <asp:Timer ID="ProgressTimer" runat="server" Enabled="false" Interval="1000" OnTick="ProgressTimer_Tick" />
         <asp:CheckBoxList ID="StepList" runat="server" DataTextField="Value" DataValueField="Key" />
         <asp:Button ID="StartButton" runat="server" Text="Start" OnClick="Start" />
-        <asp:Literal ID="Output" runat="server" EnableViewState="false" />
+        <asp:Literal ID="Output" runat="server" />
       </ContentTemplate>
     </asp:UpdatePanel>
   </form>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using Sitecore;
 using Sitecore.ContentTesting.Upgrade.ContentItem;
@@ -72,6 +73,8 @@ namespace Sitecore.ContentTesting.Upgrade
 
       var message = new StringBuilder();
       var messageoutputprefix = Translate.Text("#Error: ");
+      // Output keeps the messages of earlier ticks; the pointer counts how many of them it holds.
+      var statusPointer = (int?)ViewState[StatusPointerKey] ?? 0;
       string[] messageCopy;
       // Messages are copied under a lock because the job thread may add to the list while it is
       // read.
@@ -83,7 +86,7 @@ namespace Sitecore.ContentTesting.Upgrade
 
       if (messageCopy != null)
       {
-        foreach (string messageItem in messageCopy)
+        foreach (string messageItem in messageCopy.Skip(statusPointer))
         {
           if (messageItem.StartsWith(messageoutputprefix))
           {
@@ -105,7 +108,8 @@ namespace Sitecore.ContentTesting.Upgrade
           }
         }
       }
-      // Output is appended on each tick, so messages are shown again on every poll.
+      // Only the messages added since the last tick are appended, so each one is shown once.
+      ViewState[StatusPointerKey] = messageCopy.Length;
       this.Output.Text += message.ToString();
       
       // The timer stops and the button is re-enabled only once the job reports done.
@@ -130,6 +134,7 @@ namespace Sitecore.ContentTesting.Upgrade
       this.ProgressTimer.Enabled = true;
       this.StartButton.Enabled = false;
       this.Output.Text = "<p>Starting upgrade...</p>";
+      ViewState[StatusPointerKey] = 0;
       
       var step = this.ParseStepOptions();
       // The job calls StartUpgrade on this page instance with the combined flags as its only

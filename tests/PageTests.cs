@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -43,21 +44,36 @@ namespace Sitecore.ContentTesting.Upgrade.Tests
     [Fact]
     public void StartThenPollingShowsTheTickedPhasesOnceAndCompletes()
     {
-      var harness = new Harness(new XElement[0], new XElement[0]);
+      var harness = new Harness(new XElement[0], new XElement[0], tables: "<table name='Fact_Personalization' columns='Date:date'/>");
+      // The reporting database answers only once a poll has shown its phase: its tables file is a
+      // pipe, which another process fills: mono refuses this process a write while the job reads it.
+      var tables = Path.Combine(Path.GetDirectoryName(harness.SettingsPath), "tables.xml");
+      File.Move(tables, tables + ".ready");
+      Process.Start("mkfifo", tables).WaitForExit();
       var page = Host.Send(harness.SettingsPath, Form(Host.Send(harness.SettingsPath, null), "StartButton=Start").Replace("&StepList%240=TestDefinitionsData", ""));
-      Assert.Contains("Starting upgrade...", page);
 
-      for (var i = 0; !page.Contains("Update complete"); i++)
-      {
-        Assert.True(i < 100, "The job did not end in time.");
-        Thread.Sleep(100);
-        page = Host.Send(harness.SettingsPath, Form(page, "__EVENTTARGET=ProgressTimer"));
-      }
+      page = Poll(harness, page, "Upgrading reporting database...");
+      Process.Start("cp", tables + ".ready " + tables).WaitForExit();
+      page = Poll(harness, page, "Update complete");
 
+      Assert.Single(Regex.Matches(page, "Starting upgrade..."));
       Assert.DoesNotContain("Upgrading test definition items", page);
       Assert.Single(Regex.Matches(page, "<h2><span>Upgrading content items...</span></h2>"));
       Assert.Single(Regex.Matches(page, "<h2><span>Upgrading reporting database...</span></h2>"));
       Assert.DoesNotMatch("id=\"StartButton\"[^>]*disabled", page);
+    }
+
+    /// <summary>Sends the page's timer ticks until the page shows this text.</summary>
+    private static string Poll(Harness harness, string page, string text)
+    {
+      for (var i = 0; !page.Contains(text); i++)
+      {
+        Assert.True(i < 100, "The job did not show '" + text + "' in time.");
+        Thread.Sleep(100);
+        page = Host.Send(harness.SettingsPath, Form(page, "__EVENTTARGET=ProgressTimer"));
+      }
+
+      return page;
     }
 
     /// <summary>The page's hidden fields and ticked boxes, as a browser posts them, with these fields added.</summary>
