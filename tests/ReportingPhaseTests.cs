@@ -30,12 +30,18 @@ namespace Sitecore.ContentTesting.Upgrade.Tests
     }
 
     [Fact]
-    public void ARowWhoseTestSetIsNotInMasterEndsThePhaseWithErrors()
+    public void RowsWhoseTestSetOrVariableIsMissingAreLeftWithErrorsAndTheRowsAfterThemUpdated()
     {
-      var harness = new Harness(new XElement[0], new XElement[0], tables: Table(Row(NewID(), Guid.NewGuid(), NewID(), "00")));
+      ID test = NewID(), variable = NewID();
+      Guid rule = Guid.NewGuid();
+      var harness = new Harness(
+        new XElement[0],
+        new[] { Test(test, "", Variable(variable)) },
+        tables: Table(Row(NewID(), Guid.NewGuid(), NewID(), "00"), Row(NewID(), Guid.NewGuid(), test, "00"), Row(variable, rule, test, "00")));
 
       var messages = harness.Run(Phase);
 
+      Assert.Contains("@RuleId=" + rule, Assert.Single(harness.Statements));
       Assert.Contains("#Error: RDB upgrade completed with errors. Check the status above and log file for details. You may need to run the reporting database steps again.", messages);
     }
 

@@ -85,10 +85,10 @@ namespace Sitecore.ContentTesting.Upgrade.Reporting
           if (Context.Job != null)
             Context.Job.Status.Processed += 1;
 
-          // If the test set is not found or has no variable with this rule set id, an exception
-          // here also ends processing of the remaining rows.
-          bool isDefault = this.IsDefaultRule(testSetId, testValue, ruleSetId, ruleId);
-          bool success = this.UpgradeRow(date, ruleSetId, ruleId, testSetId, testValue, isDefault);
+          // A row whose test set is not found, or has no variable with this rule set id, is left
+          // unchanged and counts as an error; the remaining rows are still processed.
+          bool? isDefault = this.IsDefaultRule(testSetId, testValue, ruleSetId, ruleId);
+          bool success = isDefault != null && this.UpgradeRow(date, ruleSetId, ruleId, testSetId, testValue, isDefault.Value);
           if (!success)
           {
             hadErrors = true;
@@ -143,7 +143,7 @@ namespace Sitecore.ContentTesting.Upgrade.Reporting
       return true;
     }
 
-    private bool IsDefaultRule(Guid testSetId, byte[] testValue, Guid ruleSetId, Guid ruleId)
+    private bool? IsDefaultRule(Guid testSetId, byte[] testValue, Guid ruleSetId, Guid ruleId)
     {
       // Guids are value types, so the three Guid checks can never fail; only testValue is actually
       // checked.
@@ -153,7 +153,13 @@ namespace Sitecore.ContentTesting.Upgrade.Reporting
       Assert.ArgumentNotNull(ruleId, "ruleId");
 
       TestSet set = TestManager.GetTestSet(testSetId);
-      TestVariable var = set.Variables.First(x => x.Id.Equals(ruleSetId));
+      TestVariable var = set?.Variables.FirstOrDefault(x => x.Id.Equals(ruleSetId));
+      if (var == null)
+      {
+        Logger.Warn("Test set {0} or its variable {1} not found; its Fact_Personalization row is left unchanged".FormatWith(testSetId, ruleSetId));
+        return null;
+      }
+
       TestCombination com = new TestCombination(testValue, set);
       TestValue val = com.GetValue(ruleSetId);
       // A combination with no value for this rule set is treated as not default.
