@@ -125,7 +125,8 @@ namespace Sitecore.ContentTesting.Upgrade.ContentItem
     {
       SiteInfo targetSite = null;
       string currentSite = string.Empty;
-      // Paths are lower-cased on both sides so the prefix match ignores case.
+      // Paths are lower-cased on both sides so the match ignores case; the item must be the start
+      // item or lie below it.
       string path = item.Paths.FullPath.ToLower();
       List<SiteInfo> siteInfoList = Factory.GetSiteInfoList();
       foreach (var site in siteInfoList)
@@ -137,7 +138,7 @@ namespace Sitecore.ContentTesting.Upgrade.ContentItem
         }
 
         string startPath = FileUtil.MakePath(site.RootPath, site.ContentStartItem).ToLower();
-        if (path.StartsWith(startPath))
+        if ((path + "/").StartsWith(startPath.TrimEnd('/') + "/"))
         {
           // Keeps the longest matching start path, so the most specific site wins. With
           // "/sitecore/content" and "/sitecore/content/home", an item under home goes to the

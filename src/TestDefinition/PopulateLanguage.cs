@@ -31,14 +31,13 @@ namespace Sitecore.ContentTesting.Upgrade.TestDefinition
 
       var varInspector = new TestVariablesInspector();
       var dataSources = varInspector.GetContentTestDataSources(variables);
-      // When content test data sources exist, the language of the first one that resolves wins. A
-      // source that cannot be found leaves the language unchanged but still returns true.
+      // When content test data sources exist, the language of the first one that resolves wins. If
+      // none can be found the language is left unchanged, but true is still returned.
       if (dataSources.Any())
       {
         using (new EditContext(test.InnerItem))
         {
-          var first = dataSources.FirstOrDefault();
-          var item = test.InnerItem.Database.GetItem(first);
+          var item = dataSources.Select(x => test.InnerItem.Database.GetItem(x)).FirstOrDefault(x => x != null);
           if (item != null)
           {
             test.Language = item.Language.Name;
