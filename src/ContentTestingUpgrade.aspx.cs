@@ -12,7 +12,7 @@ using Sitecore.Globalization;
 using Sitecore.Jobs;
 using Sitecore.Sites;
 using Sitecore.Xdb.Configuration;
-using WebForm = Sitecore.sitecore.admin.AdminPage;
+using Sitecore.sitecore.admin;
 using Control = System.Web.UI.Control;
 using ListItem = System.Web.UI.WebControls.ListItem;
 
@@ -21,7 +21,7 @@ namespace Sitecore.ContentTesting.Upgrade
   /// <summary>
   /// Admin page that starts the chosen upgrade steps as a background job and polls it with a timer.
   /// </summary>
-  public class ContentTestingUpgrade : WebForm
+  public class ContentTestingUpgrade : AdminPage
   {
     private const string HandleKey = "UpgradeJobHandle";
 
@@ -72,7 +72,7 @@ namespace Sitecore.ContentTesting.Upgrade
       }
 
       var message = new StringBuilder();
-      var messageoutputprefix = Translate.Text("#Error: ");
+      var errorPrefix = Translate.Text("#Error: ");
       // Output keeps the messages of earlier ticks; the pointer counts how many of them it holds.
       var statusPointer = (int?)ViewState[StatusPointerKey] ?? 0;
       string[] messageCopy;
@@ -88,16 +88,16 @@ namespace Sitecore.ContentTesting.Upgrade
       {
         foreach (string messageItem in messageCopy.Skip(statusPointer))
         {
-          if (messageItem.StartsWith(messageoutputprefix))
+          if (messageItem.StartsWith(errorPrefix))
           {
             message.Append("<p class=\"error\">");
-            message.Append(messageItem.Substring(messageoutputprefix.Length));
+            message.Append(messageItem.Substring(errorPrefix.Length));
             message.Append("</p>");
           }
-          else if (messageItem.StartsWith("##section: "))
+          else if (messageItem.StartsWith(PostUpgradeRunner.SectionIndicator))
           {
             message.Append("<h2><span>");
-            message.Append(messageItem.Substring("##section: ".Length));
+            message.Append(messageItem.Substring(PostUpgradeRunner.SectionIndicator.Length));
             message.Append("</span></h2>");
           }
           else
