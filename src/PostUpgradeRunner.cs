@@ -263,8 +263,7 @@ namespace Sitecore.ContentTesting.Upgrade
                     continue;
                 }
 
-                var item2 = new TestDefinitionItem(item);
-                items.Add(item2);
+                items.Add(new TestDefinitionItem(item));
             }
 
             return items;

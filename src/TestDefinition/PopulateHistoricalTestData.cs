@@ -45,9 +45,9 @@ namespace Sitecore.ContentTesting.Upgrade.TestDefinition
                 return false;
             }
 
-            var hostItem = new TestConfiguration(item, test.Device.TargetID, test);
+            var testConfiguration = new TestConfiguration(item, test.Device.TargetID, test);
 
-            return listsService.AddHistoricalTestDataItem(hostItem);
+            return listsService.AddHistoricalTestDataItem(testConfiguration);
         }
     }
 }
