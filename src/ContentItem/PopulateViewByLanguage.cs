@@ -51,25 +51,25 @@ namespace Sitecore.ContentTesting.Upgrade.ContentItem
       if (Context.Job != null)
         Context.Job.Status.Processed += 1;
 
-      var language = this.GetSingleItemLanguage(host, item);
-      if (language == null)
+      var version = this.GetSingleItemLanguage(host, item);
+      if (version == null)
       {
         return true;
       }
 
-      var device = this.GetSingleItemDevice(host, language);
+      var device = this.GetSingleItemDevice(host, version);
       if (device == null)
       {
         return true;
       }
 
-      var siteInfo = this.GetSite(host, language);
+      var siteInfo = this.GetSite(host, version);
       if (siteInfo == null)
       {
         return true;
       }
 
-      return this.ProcessItem(host, item.ID, language.Language, device.Name, siteInfo.Name);
+      return this.ProcessItem(host, item.ID, version.Language, device.Name, siteInfo.Name);
     }
 
     /// <summary>
@@ -81,8 +81,8 @@ namespace Sitecore.ContentTesting.Upgrade.ContentItem
       Sitecore.Data.Items.Item itemVersion = null;
       foreach (Language language in item.Languages)
       {
-        var i = item.Database.GetItem(item.ID, language);
-        if (!string.IsNullOrEmpty(i[FieldIDs.Created]))
+        var languageVersion = item.Database.GetItem(item.ID, language);
+        if (!string.IsNullOrEmpty(languageVersion[FieldIDs.Created]))
         {
           if (itemVersion != null)
           {
@@ -94,7 +94,7 @@ namespace Sitecore.ContentTesting.Upgrade.ContentItem
             return null;
           }
 
-          itemVersion = i;
+          itemVersion = languageVersion;
         }
       }
 
@@ -124,7 +124,7 @@ namespace Sitecore.ContentTesting.Upgrade.ContentItem
     private SiteInfo GetSite(IUpgradeHost host, Sitecore.Data.Items.Item item)
     {
       SiteInfo targetSite = null;
-      string currentSite = string.Empty;
+      string targetStartPath = string.Empty;
       // Paths are lower-cased on both sides so the match ignores case; the item must be the start
       // item or lie below it.
       string path = item.Paths.FullPath.ToLower();
@@ -143,9 +143,9 @@ namespace Sitecore.ContentTesting.Upgrade.ContentItem
           // Keeps the longest matching start path, so the most specific site wins. With
           // "/sitecore/content" and "/sitecore/content/home", an item under home goes to the
           // second. On equal length the later site wins.
-          if (startPath.Length >= currentSite.Length)
+          if (startPath.Length >= targetStartPath.Length)
           {
-            currentSite = startPath;
+            targetStartPath = startPath;
             targetSite = site;
           }
         }
@@ -154,7 +154,7 @@ namespace Sitecore.ContentTesting.Upgrade.ContentItem
       return targetSite;
     }
 
-    private bool ProcessItem(IUpgradeHost host, ID itemId, Language langauge, string deviceName, string siteName)
+    private bool ProcessItem(IUpgradeHost host, ID itemId, Language language, string deviceName, string siteName)
     {
       // The NOT EXISTS guard makes a rerun a no-op for a site, item, language and device that
       // already have rows. If a lookup finds no name, its code stays null, the equality test never
@@ -222,7 +222,7 @@ END
 ", new Dictionary<string, object>
 {
   {"@ItemId", itemId },
-  {"@LanguageName", langauge.Name },
+  {"@LanguageName", language.Name },
   {"@DeviceName", deviceName },
   {"@SiteName", siteName },
 }
