@@ -12,7 +12,6 @@ using Sitecore.StringExtensions;
 
 namespace Sitecore.ContentTesting.Upgrade.Reporting
 {
-  using System;
   using System.Collections.Generic;
   using System.Data;
   using ReportDataQuery = Sitecore.Analytics.Reporting.ReportDataQuery;
@@ -43,7 +42,7 @@ namespace Sitecore.ContentTesting.Upgrade.Reporting
       return this.ProcessRows(host);
     }
 
-    private const string SelectPersonalizationWithDefaultNull = @"SELECT 
+    private const string SelectPersonalizationRows = @"SELECT 
                  [Date] 
                 ,[RuleSetId]
                 ,[RuleId]
@@ -56,7 +55,7 @@ namespace Sitecore.ContentTesting.Upgrade.Reporting
     {
       bool hadErrors = false;
 
-      var reportDataQuery = new ReportDataQuery(SelectPersonalizationWithDefaultNull, new Dictionary<string, object>());
+      var reportDataQuery = new ReportDataQuery(SelectPersonalizationRows, new Dictionary<string, object>());
 
       try
       {
@@ -153,8 +152,8 @@ namespace Sitecore.ContentTesting.Upgrade.Reporting
       Assert.ArgumentNotNull(ruleId, "ruleId");
 
       TestSet set = TestManager.GetTestSet(testSetId);
-      TestVariable var = set?.Variables.FirstOrDefault(x => x.Id.Equals(ruleSetId));
-      if (var == null)
+      TestVariable variable = set?.Variables.FirstOrDefault(x => x.Id.Equals(ruleSetId));
+      if (variable == null)
       {
         Logger.Warn("Test set {0} or its variable {1} not found; its Fact_Personalization row is left unchanged".FormatWith(testSetId, ruleSetId));
         return null;
@@ -168,9 +167,7 @@ namespace Sitecore.ContentTesting.Upgrade.Reporting
         return false;
       }
 
-      bool isDefault = ContentTestingFactory.Instance.TestValueInspector.IsOriginalTestValue(var, val);
-
-      return isDefault;
+      return ContentTestingFactory.Instance.TestValueInspector.IsOriginalTestValue(variable, val);
     }
   }
 }
